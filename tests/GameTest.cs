@@ -91,9 +91,12 @@ namespace RealTimeSync.Tests
             return Mathf.Repeat((float)(worldTime % 86400d - Plugin.Clock.SecondsOfDay) + 43200f, 86400f) - 43200d;
         }
 
-        protected static float SmoothDayFraction(EnvMan env)
+        private static readonly HarmonyLib.AccessTools.FieldRef<EnvMan, float> SmoothDayFractionField =
+            HarmonyLib.AccessTools.FieldRefAccess<EnvMan, float>("m_smoothDayFraction");
+
+        protected static ref float SmoothDayFraction(EnvMan env)
         {
-            return HarmonyLib.AccessTools.FieldRefAccess<EnvMan, float>("m_smoothDayFraction")(env);
+            return ref SmoothDayFractionField(env);
         }
     }
 }

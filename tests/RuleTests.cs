@@ -2,7 +2,6 @@
  * The rules, branches and error paths that the jobs rest on, related cases grouped.
  */
 using System;
-using HarmonyLib;
 using Xunit;
 
 namespace RealTimeSync.Tests
@@ -143,20 +142,19 @@ namespace RealTimeSync.Tests
         public void VisualLockWrapsAtMidnightAndRespectsDebugTimeOfDay()
         {
             Frame(Server);
-            AccessTools.FieldRef<EnvMan, float> smooth = AccessTools.FieldRefAccess<EnvMan, float>("m_smoothDayFraction");
             Server.SetNetTime(86400d * 2.99995d);
 
-            smooth(Env) = 0.00001f;
+            SmoothDayFraction(Env) = 0.00001f;
             VisualLock.Enforce(Env);
-            Assert.Equal(0.00001f, smooth(Env));
+            Assert.Equal(0.00001f, SmoothDayFraction(Env));
 
-            smooth(Env) = 0.5f;
+            SmoothDayFraction(Env) = 0.5f;
             Env.m_debugTimeOfDay = true;
             VisualLock.Enforce(Env);
-            Assert.Equal(0.5f, smooth(Env));
+            Assert.Equal(0.5f, SmoothDayFraction(Env));
             Plugin.RespectDebugTimeOfDay.Value = false;
             VisualLock.Enforce(Env);
-            Assert.Equal(0.99995f, smooth(Env), 4);
+            Assert.Equal(0.99995f, SmoothDayFraction(Env), 4);
         }
 
         private static TimeSpan Offset(RealClock clock)
