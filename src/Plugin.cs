@@ -159,12 +159,11 @@ namespace RealTimeSync
                 // The expiry is rounded up to the next whole minute: a read at 12:34:56 UTC
                 // computes the offset and keeps it until 12:35:00. An offset change at 01:00 UTC
                 // is therefore seen on the first read at or after 01:00.
-                ref long valid = ref _offsetValidUntilTicks;
                 DateTime utc = DateTime.UtcNow;
-                if (utc.Ticks >= valid)
+                if (utc.Ticks >= _offsetValidUntilTicks)
                 {
                     _offset = ComputeOffset(utc);
-                    valid = (utc.Ticks / TimeSpan.TicksPerMinute + 1) * TimeSpan.TicksPerMinute;
+                    _offsetValidUntilTicks = (utc.Ticks / TimeSpan.TicksPerMinute + 1) * TimeSpan.TicksPerMinute;
                 }
                 // Unspecified kind marks the result as wall-clock time in the configured zone, not
                 // as UTC or as the machine's local time.
