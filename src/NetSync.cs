@@ -83,7 +83,7 @@ namespace RealTimeSync
             // the two must change together.
             pkg.Write(ProtocolVersion);
             pkg.Write(CycleState.IsActive);
-            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcName, new object[] { pkg });
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcName, pkg);
         }
 
         private static void OnStateReceived(long sender, ZPackage pkg)
